@@ -437,6 +437,11 @@ public sealed class HttpClientTransport : IHttpTransport
     }
 }
 
+/// <summary>The host the core calls back: state, device key, clock and transport.</summary>
+public interface IHost : IStateStore, IKeyStore, IClock, IHttpTransport
+{
+}
+
 /// <summary>Combined host bundling default backends.</summary>
 public sealed class CompositeHost : IHost, IStateStore, IKeyStore, IClock, IHttpTransport
 {

@@ -214,6 +214,25 @@ internal sealed partial class Callbacks
         catch (Exception e) { return Fail(e, PpStatus.Host); }
     }
 
+    private unsafe int Clock(nint ud, PpClockSample* outSample)
+    {
+        try
+        {
+            var sample = _host.Observe();
+            var id = Encoding.UTF8.GetBytes(sample.BootId ?? "");
+            // The id and its terminator must fit the 64-byte field, so a longer id is refused
+            // rather than cut.
+            if (id.Length > 63)
+                throw new InvalidOperationException("IClock.Observe must return a boot id of at most 63 UTF-8 bytes.");
+            outSample->MonotonicMs = sample.MonotonicMs;
+            outSample->Confident = (byte)(sample.Confident ? 1 : 0);
+            Marshal.Copy(id, 0, (IntPtr)outSample->BootId, id.Length);
+            outSample->BootId[id.Length] = 0;
+            return (int)PpStatus.Ok;
+        }
+        catch (Exception e) { return Fail(e, PpStatus.Host); }
+    }
+
     private unsafe int KeySign(nint ud, byte* digest32, byte* outSig64)
     {
         try

@@ -75,4 +75,5 @@ public enum PpStatus : int
     Transport = 106,
     Host = 107,
     Busy = 108,
+    NoState = 109,
 }

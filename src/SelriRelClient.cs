@@ -122,6 +122,17 @@ public sealed partial class SelriRelClient : IDisposable
         return Task.Run(() => Call(c => ActivateWithKey(c, licenseKey, deviceName)), cancellationToken);
     }
 
+    // Pins the key and the optional device name (a null pointer when there is none) for the core.
+    private static unsafe int ActivateWithKey(IntPtr c, string licenseKey, string deviceName)
+    {
+        var devicePtr = deviceName == null ? null : Native.Z(deviceName);
+        fixed (byte* kp = Native.Z(licenseKey))
+        fixed (byte* dp = devicePtr)
+        {
+            return Native.pp_client_activate_with_key(c, kp, dp);
+        }
+    }
+
     /// <summary>The core's last error text, or null when there is none.</summary>
     public unsafe string LastError()
     {
