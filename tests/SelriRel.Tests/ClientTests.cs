@@ -37,6 +37,20 @@ public sealed class ClientTests : IDisposable
         Assert.Equal(PpStatus.InvalidArgument, Assert.Throws<SelriRelException>(() => new SelriRelClient("{\"vendor_id\":\"v\"}", host)).Status);
     }
 
+    private sealed class LongBootIdClock : IClock
+    {
+        public ClockSample Observe() => new(1, true, new string('b', 64));
+    }
+
+    [Fact]
+    public void A_boot_id_that_does_not_fit_fails_the_host()
+    {
+        var host = new CompositeHost(new FileStateStore("s", directory: _dir.Path), new DefaultKeyStore(directory: _dir.Path), new LongBootIdClock());
+        var e = Assert.Throws<SelriRelException>(() => new SelriRelClient(Help.Config, host));
+        Assert.Equal(PpStatus.Host, e.Status);
+        Assert.IsType<InvalidOperationException>(e.InnerException);
+    }
+
     [Fact]
     public async Task Activation_through_the_default_transport_fails_on_a_closed_port()
     {
