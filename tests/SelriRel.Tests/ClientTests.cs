@@ -97,7 +97,7 @@ public sealed class ClientTests : IDisposable
         var payload = Help.FromBase64Url(parts[0]);
         Assert.Equal(("activate", "Desk"), (Help.Field(payload, "kind"), Help.Field(payload, "device_name")));
         var device = new DefaultKeyStore(directory: _dir.Path).Init(Help.Field(payload, "namespace"));
-        Assert.Equal(Convert.ToBase64String(device).TrimEnd('=').Replace('+', '-').Replace('/', '_'), Help.Field(payload, "public_key"));
+        Assert.Equal(device, Help.FromBase64Url(Help.Field(payload, "public_key")));
         Assert.True(Help.Verifies(payload, parts[1], Help.Field(payload, "public_key")));
         Assert.Equal(PpStatus.Malformed, Assert.Throws<SelriRelException>(() => client.ImportOfflineResponse("x")).Status);
     }
