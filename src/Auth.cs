@@ -310,10 +310,11 @@ public sealed class SystemClock : IClock
         return hex.ToString();
     }
 
-    // GetTickCount64 counts from boot on Windows; elsewhere the Stopwatch timestamp is used.
+    // GetTickCount64 counts from boot on Windows; elsewhere the Stopwatch timestamp is used,
+    // multiplied in 128 bits so a nanosecond count past about 106 days does not overflow.
     private static long Tick() =>
         Files.IsWindows ? (long)GetTickCount64()
-                        : System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
+                        : (long)((Int128)System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency);
 
     public ClockSample Observe()
     {

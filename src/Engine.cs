@@ -28,24 +28,24 @@ internal sealed class CallGate
 {
     private readonly SemaphoreSlim _slot = new(1, 1);
     /// <summary>
-    /// Per-thread flag marking that this thread is inside a gated body; nested calls use it to fail
-    /// instead of deadlocking on the semaphore.
+    /// Per-thread flag marking that this thread is inside this gate's body; nested calls use it to
+    /// fail instead of deadlocking on the semaphore, while other gates stay free.
     /// </summary>
-    [ThreadStatic] private static bool _held;
+    private readonly ThreadLocal<bool> _held = new();
 
     internal bool Busy => _slot.CurrentCount == 0;
 
     private static SelriRelException BusyError() =>
         new(PpStatus.Busy, null, null);
 
-    private static GatedResult Held(Func<GatedResult> body)
+    private GatedResult Held(Func<GatedResult> body)
     {
-        var prev = _held;
+        var prev = _held.Value;
         // The previous value is restored, not cleared, so nesting does not reset the flag of an
         // outer body.
-        _held = true;
+        _held.Value = true;
         try { return body(); }
-        finally { _held = prev; }
+        finally { _held.Value = prev; }
     }
 
     internal async System.Threading.Tasks.Task<GatedResult> RunAsync(
@@ -53,7 +53,7 @@ internal sealed class CallGate
     {
         // Checked before waiting, because the body holds the only slot and the wait would never
         // finish.
-        if (_held) throw BusyError();
+        if (_held.Value) throw BusyError();
         await _slot.WaitAsync().ConfigureAwait(false);
         GatedResult r;
         try
@@ -76,10 +76,10 @@ internal sealed class CallGate
     internal GatedResult Run(Func<GatedResult> body, Action<GatedResult> after)
     {
         GatedResult r;
-        if (_held)
+        if (_held.Value)
         {
-            // A nested call tries without waiting; it only gets a slot if the body holding it is
-            // on another thread, and otherwise fails with Busy.
+            // A nested call in this gate's body tries without waiting, so it fails with Busy
+            // instead of waiting on the slot its own body holds.
             if (!_slot.Wait(0)) throw BusyError();
         }
         else
