@@ -511,7 +511,7 @@ public sealed class ClientStatus
         {
             string? kind = lease.TryGetProperty("kind", out var k) && k.ValueKind == System.Text.Json.JsonValueKind.String ? k.GetString() : null;
             long expires = lease.TryGetProperty("expires_at", out var ex) && ex.ValueKind == System.Text.Json.JsonValueKind.Number ? ex.GetInt64() : 0;
-            long ttl = lease.TryGetProperty("ttl_seconds", out var t2) && t2.ValueKind == System.Text.Json.JsonValueKind.Number ? t2.GetInt64() : 0;
+            long ttl = lease.TryGetProperty("ttl_seconds", out var t) && t.ValueKind == System.Text.Json.JsonValueKind.Number ? t.GetInt64() : 0;
             // A missing kind reads as "online" and a missing expiry as the Unix epoch.
             Lease = new SeatLease(kind ?? "online", DateTimeOffset.FromUnixTimeSeconds(expires), ttl);
         }

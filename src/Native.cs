@@ -6,7 +6,7 @@ using System.Text;
 
 namespace SelriRel;
 
-/// <summary>Raw P/Invoke declarations. Prefer <see cref="Client"/>.</summary>
+/// <summary>Raw P/Invoke declarations. Prefer <see cref="SelriRelClient"/>.</summary>
 internal static class Native
 {
     internal const string Lib = "selrirel";
@@ -203,12 +203,12 @@ internal sealed partial class Callbacks
     {
         try
         {
-            var jwk = _host.Init(Marshal.PtrToStringUTF8((IntPtr)ns) ?? "");
+            var xy = _host.Init(Marshal.PtrToStringUTF8((IntPtr)ns) ?? "");
             // The library copies exactly 64 bytes out, so any other length is refused here rather
             // than read past or left short.
-            if (jwk is null || jwk.Length != 64)
+            if (xy is null || xy.Length != 64)
                 throw new InvalidOperationException("IKeyStore.Init must return 64 bytes (x || y).");
-            Marshal.Copy(jwk, 0, (IntPtr)outXy64, 64);
+            Marshal.Copy(xy, 0, (IntPtr)outXy64, 64);
             return (int)PpStatus.Ok;
         }
         catch (Exception e) { return Fail(e, PpStatus.Host); }

@@ -204,13 +204,13 @@ public static class PPLicense
             {
                 // A missing or non-string field becomes empty, so
                 // {"vendor_id":"v","product_id":"p"} gives the namespace "v-p-".
-                string Get(string name)
+                string Field(string name)
                 {
                     return doc.RootElement.TryGetProperty(name, out var v) &&
                         v.ValueKind == JsonValueKind.String
                             ? v.GetString() : "";
                 }
-                ns = $"{Get("vendor_id")}-{Get("product_id")}-{Get("environment")}";
+                ns = $"{Field("vendor_id")}-{Field("product_id")}-{Field("environment")}";
             }
 
             // Every store is wrapped in the tap so the expiry can be read from the last saved

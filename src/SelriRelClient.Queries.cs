@@ -28,7 +28,7 @@ public sealed partial class SelriRelClient
     /// land.</summary>
     public unsafe bool HasFeature(string code)
     {
-        byte has_feature = 0;
+        byte hasFeature = 0;
         // Converted outside the closure so the native core sees one stable buffer.
         var codePtr = Native.Z(code);
         Call(c =>
@@ -42,13 +42,13 @@ public sealed partial class SelriRelClient
             }
 
             // Copied out even on failure; Call then throws before it is used.
-            has_feature = hf;
+            hasFeature = hf;
             return rc;
         });
 
         // Run only after a successful read; a failed read throws from Call first.
         MaybeRefresh(null);
-        return has_feature != 0;
+        return hasFeature != 0;
     }
 
     /// <summary>Host-facing feature-limit read, with the same auto-refresh check as
@@ -59,15 +59,15 @@ public sealed partial class SelriRelClient
         var codePtr = Native.Z(code);
         Call(c =>
         {
-            PpLimit l2 = default;
+            PpLimit result = default;
             int rc;
 
             fixed (byte* cop = codePtr)
             {
-                rc = Native.pp_client_feature_value(c, cop, &l2);
+                rc = Native.pp_client_feature_value(c, cop, &result);
             }
 
-            lim = l2;
+            lim = result;
             return rc;
         });
 

@@ -87,12 +87,12 @@ public sealed partial class SelriRelClient : IDisposable
         }
 
         var cb = new Callbacks(host);
-        var host_table = cb.Table();
+        var hostTable = cb.Table();
         int rc;
         IntPtr handle;
         fixed (byte* cp = Native.Z(configJson))
         {
-            rc = Native.pp_client_new(cp, &host_table, out handle);
+            rc = Native.pp_client_new(cp, &hostTable, out handle);
         }
 
         if (rc != 0)
