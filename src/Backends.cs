@@ -524,7 +524,7 @@ public sealed class ClientStatus
         }
         bool Long(string n, out long? v)
         {
-            v = root.TryGetProperty(n, out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Number ? e.GetInt64() : (long?)null;
+            v = root.TryGetProperty(n, out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Number ? e.GetInt64() : null;
             return v != null;
         }
     }

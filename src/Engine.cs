@@ -115,7 +115,7 @@ public sealed class SelriRelException : Exception
                 if (root.ValueKind == System.Text.Json.JsonValueKind.Object)
                 {
                     ApiCode = root.TryGetProperty("code", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.String ? c.GetString() : null;
-                    HttpStatus = root.TryGetProperty("http_status", out var h) && h.ValueKind == System.Text.Json.JsonValueKind.Number ? h.GetInt32() : (int?)null;
+                    HttpStatus = root.TryGetProperty("http_status", out var h) && h.ValueKind == System.Text.Json.JsonValueKind.Number ? h.GetInt32() : null;
                     ServerMessage = root.TryGetProperty("message", out var m) && m.ValueKind == System.Text.Json.JsonValueKind.String ? m.GetString() : null;
                     if (root.TryGetProperty("retry_after", out var retry) && retry.ValueKind == System.Text.Json.JsonValueKind.Number
                         && retry.TryGetDouble(out var retryDouble) && retryDouble >= 0 && retryDouble < 1_000_000_000)

@@ -23,7 +23,7 @@ public sealed partial class SelriRelClient
             .ContinueWith(
                 t =>
                 {
-                    // GetAwaiter(), not .Result, same as RefreshAsync above.
+                    // GetAwaiter(), not .Result, same as RefreshAsync.
                     Rethrow(t.GetAwaiter().GetResult());
                 },
                 CancellationToken.None,

@@ -45,17 +45,17 @@ public sealed partial class SelriRelClient
             // Floored at zero: a negative delay fires at once.
             var delay = (long)Math.Max(HeartbeatDelay(status).TotalMilliseconds, 0);
 
-            // Both branches are one-shot (period -1); each Beat re-arms through RunGated.
+            // Both branches are one-shot (an infinite period); each Beat re-arms through RunGated.
             if (_beat == null)
             {
                 _beat = new Timer(
                     _ => Beat(), null,
-                    delay, -1);
+                    delay, Timeout.Infinite);
             }
             else
             {
                 // Change resets the due time, so a re-arm after an early beat never fires twice.
-                _beat.Change(delay, -1);
+                _beat.Change(delay, Timeout.Infinite);
             }
         }
     }

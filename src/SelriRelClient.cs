@@ -98,8 +98,7 @@ public sealed partial class SelriRelClient : IDisposable
         if (rc != 0)
         {
             // A host callback exception raised during creation rides along as the failure's cause.
-            var carried = Callbacks.Pending;
-            throw new SelriRelException((PpStatus)rc, null, carried);
+            throw new SelriRelException((PpStatus)rc, null, Callbacks.Pending);
         }
 
         // Assign before any fallible step so a UpdateHeartbeat failure does
